@@ -1,5 +1,4 @@
 using NetApp.Manage;
-using NetApp.Ontapi.Filer.C2Mode;
 using NetAppOntapAPI;
 using NetAppUtils;
 using Lordalix.Config;
@@ -90,7 +89,7 @@ namespace Lordalix
             Prtg prtgResult;
             string NodeUUID;
 
-            Config config = Config.Instance;
+            Config.Config config = Config.Config.Instance;
 
             config.Items.Add(new ConfigItem("Host", "host", "The host address of the server", true, true));
             config.Items.Add(new ConfigItem("User", "user", "The user to login", true, true));
