@@ -109,14 +109,6 @@ namespace Lordalix
             }
             bool legacy = false;
 
-            string filerName = (String)config["Host"];
-            string user = (String)config["User"];
-            string password = (String)config["Password"];
-            int port = (int)config["port"];
-            int Timeout = (int)config["Timeout"];
-            string sensorid = (string)config["sensorid"];
-            bool https = Convert.ToBoolean(config["https"]);
-
             Logger log = Utils.CreateLogger(config);
             NodeUUID = config["NodeUUID"] as string;
             try
