@@ -113,9 +113,7 @@ namespace Lordalix
             NodeUUID = config["NodeUUID"] as string;
             try
             {
-                NetAppServer filer;
-
-                filer = new NetAppServer(config, ref log);
+                NetAppServer filer = new NetAppServer(config, ref log);
                 log.Debug($"Server: {filer.Info()}");
 
                 Dictionary<string, string> version = filer.getVersion();
